@@ -23,6 +23,8 @@ namespace Service
 
         public static string nameVpnIpsec = "Vellavex IPsec";
 
+        public static string namedPipe = "VellavexServicePipe";
+
         public static string xmlConnection = Constants.userDir + "Connections.xml";
 
         public static string xmli18n = Constants.appDir + "i18n.xml";

@@ -1,5 +1,4 @@
 using DotRas;
-using LukeSkywalker.IPNetwork;
 using System;
 using System.Collections;
 using System.Collections.Generic;

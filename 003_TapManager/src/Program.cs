@@ -11,7 +11,7 @@ namespace TapManager
         private const Int32 EXIT_SUCCESS = 0;
         private const Int32 EXIT_FAILED = -1;
 
-        private const String ROOTDIR_CLIENT = @"c:\Program Files (x86)\BLOCKBIT\Client\";
+        private const String ROOTDIR_CLIENT = @"C:\Program Files (x86)\Vellavex\Client\";
         private const String DRIVER_OUT = @"c:\driversout.txt";
 
         static void Main(string[] args)
