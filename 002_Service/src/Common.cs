@@ -1,8 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 
 namespace Service
 {
@@ -82,6 +87,98 @@ namespace Service
                     process.Dispose();
                 }
             }
+        }
+
+        // Lowercase hex MD5 of the text's UTF-8 bytes.
+        public static string DigestHashMD5(string text)
+        {
+            using (MD5 md5 = MD5.Create())
+                return ToHex(md5.ComputeHash(Encoding.UTF8.GetBytes(text)));
+        }
+
+        // The text's characters in reverse order.
+        public static char[] GetEncodeKey(string text)
+        {
+            char[] key = text.ToCharArray();
+            Array.Reverse(key);
+            return key;
+        }
+
+        // Lowercase hex of the text's UTF-8 bytes.
+        public static string StringToHex(string text)
+        {
+            return ToHex(Encoding.UTF8.GetBytes(text));
+        }
+
+        // The certificate in PEM, laid out as ServiceActions.WriteCAFile writes the CA.
+        public static string ExportCertificate(X509Certificate2 cert)
+        {
+            return ToPem("CERTIFICATE", cert.Export(X509ContentType.Cert));
+        }
+
+        // The certificate's RSA private key in PKCS#1 PEM; "" when the key cannot be exported.
+        public static string ExportPrivateKey(X509Certificate2 cert)
+        {
+            RSAParameters key;
+            try
+            {
+                key = cert.GetRSAPrivateKey().ExportParameters(true);
+            }
+            catch (Exception)
+            {
+                return "";
+            }
+
+            // RSAPrivateKey ::= SEQUENCE { version 0, n, e, d, p, q, d mod (p-1), d mod (q-1), q^-1 mod p }
+            List<byte> body = new List<byte>();
+            foreach (byte[] integer in new[] { new byte[] { 0 }, key.Modulus, key.Exponent, key.D, key.P, key.Q, key.DP, key.DQ, key.InverseQ })
+                body.AddRange(DerInteger(integer));
+            return ToPem("RSA PRIVATE KEY", DerElement(0x30, body.ToArray()));
+        }
+
+        private static string ToHex(byte[] bytes)
+        {
+            return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
+        }
+
+        private static string ToPem(string label, byte[] der)
+        {
+            return "-----BEGIN " + label + "-----\n" + Convert.ToBase64String(der) + "\n-----END " + label + "-----\n";
+        }
+
+        // An unsigned big-endian number as a DER INTEGER: no leading zeros but one before a high bit.
+        private static byte[] DerInteger(byte[] number)
+        {
+            int start = 0;
+            while (start < number.Length - 1 && number[start] == 0)
+                start++;
+            MemoryStream value = new MemoryStream();
+            if ((number[start] & 0x80) != 0)
+                value.WriteByte(0);
+            value.Write(number, start, number.Length - start);
+            return DerElement(0x02, value.ToArray());
+        }
+
+        private static byte[] DerElement(byte tag, byte[] content)
+        {
+            MemoryStream element = new MemoryStream();
+            element.WriteByte(tag);
+            if (content.Length < 0x80)
+            {
+                element.WriteByte((byte)content.Length);
+            }
+            else
+            {
+                byte[] length = BitConverter.GetBytes(content.Length);
+                Array.Reverse(length);
+                int skip = 0;
+                while (length[skip] == 0)
+                    skip++;
+                element.WriteByte((byte)(0x80 | (length.Length - skip)));
+                element.Write(length, skip, length.Length - skip);
+            }
+            element.Write(content, 0, content.Length);
+            return element.ToArray();
         }
     }
 }

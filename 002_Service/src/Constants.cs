@@ -29,6 +29,10 @@ namespace Service
 
         public static string xmli18n = Constants.appDir + "i18n.xml";
 
+        public static string xmli18nPT = Constants.appDir + "i18n_ptBR.xml";
+
+        public static string xmli18nEN = Constants.appDir + "i18n_en.xml";
+
         public static string rasphonepbk = Constants.userDir + "rasphone.pbk";
 
         public static string extentionCA = ".ca";
