@@ -31,6 +31,7 @@ namespace Interface.Controller
         /// <param name="fresh">If the log starts afresh with this line.</param>
         public static void Write(string connName, string text, bool fresh)
         {
+            string path = Constants.userDir + connName + ".log";
             string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + text + Environment.NewLine;
             lock (WriteLock)
             {
@@ -38,11 +39,11 @@ namespace Interface.Controller
                 {
                     if (fresh)
                     {
-                        File.WriteAllText(Constants.userDir + connName + ".log", line);
+                        File.WriteAllText(path, line);
                     }
                     else
                     {
-                        File.AppendAllText(Constants.userDir + connName + ".log", line);
+                        File.AppendAllText(path, line);
                     }
                 }
                 catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
