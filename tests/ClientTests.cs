@@ -93,7 +93,15 @@ namespace Tests
             Assert.Equal(-2, conn.Import(exported));
             Assert.Equal(-1, conn.Import(exported.Replace("\"office\"", "\"other\"").Replace("auth=\"simple\"", "auth=\"kerberos\"")));
             Assert.Equal(0, conn.Import("this is not xml"));
+            Assert.Equal(-3, conn.Import(exported.Replace("name=\"office\" ", "")));
             Assert.Equal(new[] { "office" }, conn.GetNames());
+
+            // A file whose second profile fails leaves nothing behind, even after another save.
+            string home = exported.Replace("\"office\"", "\"home\"");
+            string lab = home.Replace("\"home\"", "\"lab\"").Replace("auth=\"simple\"", "auth=\"kerberos\"");
+            Assert.Equal(-1, conn.Import(home.Replace("</connections>", lab.Substring(lab.IndexOf("<connection ")))));
+            conn.SetValue("office", "last", "true");
+            Assert.Equal(new[] { "office" }, new Connections().GetNames());
         }
 
         [Fact]

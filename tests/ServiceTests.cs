@@ -106,6 +106,9 @@ namespace Tests
             Assert.Equal("10.8.0.1", result["serverAuth"]);
             Assert.Equal("10.8.0.6/24", result["virtualAdd"]);
 
+            File.WriteAllText(log, "OpenVPN 2.4.9 x86_64-w64-mingw32\nUDP link remote: [AF_INET]192.0.2.1:1194\n");
+            Assert.Equal("INDETERMINATE", actions.AnalysisLogFile(ref log)["status"]);
+
             File.WriteAllText(log, "AUTH: Received control message: AUTH_FAILED\nSIGTERM[soft,auth-failure] received, process exiting\n");
             result = actions.AnalysisLogFile(ref log);
             Assert.Equal("ERROR", result["status"]);

@@ -507,8 +507,8 @@ namespace Service
                         virtualAdd = response["virtualAdd"];
                         break;
                     }
-                    Thread.Sleep(2000);
                 }
+                Thread.Sleep(2000);
             }
 
             // remover arquivos temporarios
@@ -838,7 +838,7 @@ namespace Service
             else
             {
                 Log(preservLog.Replace("^", "\n"));
-                return new Dictionary<string, string> { { "status", "ERROR" }, { "preservLog", preservLog } };
+                return new Dictionary<string, string> { { "status", (status == "INDETERMINATE") ? status : "ERROR" }, { "preservLog", preservLog } };
             }
         }
 

@@ -173,9 +173,10 @@ namespace TapManager
             while ((line = file.ReadLine()) != null)
             {
 
-                if (line.Contains("oem") && line.Contains(".inf"))
+                Match published = Regex.Match(line, @"\boem\d+\.inf\b", RegexOptions.IgnoreCase);
+                if (published.Success)
                 {
-                    driver = line.Split(' ')[13];
+                    driver = published.Value;
                 }
 
                 if (line.Contains("TAP-Windows Provider V9") && driver.Length > 0

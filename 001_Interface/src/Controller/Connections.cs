@@ -616,8 +616,9 @@ namespace Interface.Controller
         /// <returns>Returns number of connections imported, 0 if invalid XML, or a negative error code.</returns>
         public int Import(string xmlString)
         {
-            // Each child of the root is checked in document order and appended to this.doc; the
-            // first connection that fails returns its code at once. Codes: 0 unparsable XML, -1
+            // Each child of the root is checked in document order, and all are appended to this.doc
+            // once every one has passed; the first connection that fails returns its code at once
+            // and leaves this.doc as it was. Codes: 0 unparsable XML, -1
             // format or value error, -2 name already present, -3 name too long or rejected by the
             // "name+space" check, -5 user certificate not installed, -6 CA certificate not
             // installed.
@@ -634,6 +635,8 @@ namespace Interface.Controller
             }
 
             int numImports = 0;
+            XmlDocumentFragment imported = this.doc.CreateDocumentFragment();
+            List<string> importedNames = new List<string>();
 
             // Validate each connection within the file.
             foreach (XmlNode node in xDoc.DocumentElement.ChildNodes)
@@ -650,15 +653,15 @@ namespace Interface.Controller
                 string name = node.Attributes["name"]?.InnerText;
 
                 // Validate length of name.
-                if ((name.Length > 20) || !validate.Check("name+space", name))
+                if ((name == null) || (name.Length > 20) || !validate.Check("name+space", name))
                 {
-                    // The length limit is tested first: a name of 21 characters gives -3 whatever
-                    // its characters.
+                    // A missing name gives -3, and the length limit is tested next: a name of 21
+                    // characters gives -3 whatever its characters.
                     return -3;
                 }
 
-                // Check if connection name exists already
-                if (this.NameExists(name))
+                // Check if connection name exists already, or comes earlier in this file
+                if (this.NameExists(name) || importedNames.Contains(name))
                 {
                     return -2;
                 }
@@ -933,12 +936,14 @@ namespace Interface.Controller
                 }
 
                 // Add new entry to the end
-                this.doc.DocumentElement.AppendChild(newNode);
+                imported.AppendChild(newNode);
+                importedNames.Add(name);
                 numImports++;
             }
 
-            // Every error return sits above this Save, so the file on disk is written only after
-            // all connections in the import passed.
+            // Every error return sits above this, so this.doc and the file on disk take the
+            // imported connections only after all of them passed.
+            this.doc.DocumentElement.AppendChild(imported);
             this.doc.Save(Constants.xmlConnection);
             this.Load();
             return numImports;

@@ -60,8 +60,10 @@ namespace Interface {
         public FrmLogin() {
 
             Mutex = new Mutex(false, "VellavexClient");
-            if (!Mutex.WaitOne(0, true)) //verify if there already is a instance...
+            if (!Mutex.WaitOne(0, true)) { //verify if there already is a instance...
                 Application.Current.Shutdown(); //kill it if so
+                return;
+            }
 
             Directory.CreateDirectory(Constants.corpDir);
             Directory.CreateDirectory(Constants.userDir);
@@ -704,7 +706,7 @@ namespace Interface {
                 });
 
                 if (!bytray) {
-                    Log.Write(connName, "[Client] Logout - " + logoff.Result.Trim());
+                    Log.Write(connName, "[Client] Logout - " + logoff.Result?.Trim());
                     task.ShowBalloonTip(strNotification, strLogoutSuccess, BalloonIcon.Info);
                 }
             }
@@ -735,10 +737,11 @@ namespace Interface {
                     Interface.Controller.PostData.Execute(respLogin, postDataKeep, httpTimeout)
                 );
                 keep.Wait();
-            } catch { };
+            } catch { keep = null; };
 
-            if ((keep != null) && keep.Result.Contains("310 AUTH_KEEPALIVE_OK")) {
+            if ((keep != null) && keep.Result != null && keep.Result.Contains("310 AUTH_KEEPALIVE_OK")) {
                 Log.Write(connName, "[Client] Keepalive - " + keep.Result.Trim());
+                keepAttempts = 0;
                 return;
             }
 
@@ -762,12 +765,13 @@ namespace Interface {
                     VpnDisconnect();
                     EventLogin(true);
                 });
+                return;
             }
 
             if (keep == null)
                 Log.Write(connName, "[Client] Keepalive error - Unknown [" + sUrl + "]");
             else
-                Log.Write(connName, "[Client] Keepalive error - Unknown [" + sUrl + "] " + keep.Result.Trim());
+                Log.Write(connName, "[Client] Keepalive error - Unknown [" + sUrl + "] " + keep.Result?.Trim());
 
             if (keepAttempts < 3) {
                 keepAttempts += 1;
@@ -799,11 +803,12 @@ namespace Interface {
             string vpnUp = xmlValues["vpn"].ToUpper();
 
             //Create a pipe request
-            NamedPipeClientStream pipeClient;
+            NamedPipeClientStream pipeClient = null;
             try {
                 pipeClient = new NamedPipeClientStream(".", Constants.namedPipe, PipeDirection.InOut, PipeOptions.None);
                 pipeClient.Connect(pipeTimeout);
             } catch (Exception e) {
+                pipeClient?.Close();
                 Log.Write(connName, "[VPN-" + vpnUp + "] Error: failed to connect to Vellavex Service " + e.Message);
                 return configs;
             }
@@ -826,13 +831,16 @@ namespace Interface {
             StreamWriter writerPipe = new StreamWriter(pipeClient);
 
             string buff = "";
-            if (readerPipe.ReadLine() == "Start Connection") {
-                writerPipe.WriteLine(Convert.ToBase64String(Encoding.UTF8.GetBytes(dataSend)));
-                writerPipe.Flush();
-                pipeClient.WaitForPipeDrain();
+            try {
+                if (readerPipe.ReadLine() == "Start Connection") {
+                    writerPipe.WriteLine(Convert.ToBase64String(Encoding.UTF8.GetBytes(dataSend)));
+                    writerPipe.Flush();
+                    pipeClient.WaitForPipeDrain();
 
-                //Read data of response
-                buff = readerPipe.ReadLine();
+                    //Read data of response
+                    buff = readerPipe.ReadLine();
+                }
+            } catch (IOException) {
             }
 
             //Close connection!
@@ -880,11 +888,12 @@ namespace Interface {
                 return;
 
             //Create a pipe request
-            NamedPipeClientStream pipeClient;
+            NamedPipeClientStream pipeClient = null;
             try {
                 pipeClient = new NamedPipeClientStream(".", Constants.namedPipe, PipeDirection.InOut, PipeOptions.None);
                 pipeClient.Connect(pipeTimeout);
             } catch (Exception e) {
+                pipeClient?.Close();
                 Log.Write(connName, "[VPN] Error: " + e.Message);
                 return;
             }
@@ -896,11 +905,14 @@ namespace Interface {
             //Send the second signal
             StreamReader readerPipe = new StreamReader(pipeClient);
             StreamWriter writerPipe = new StreamWriter(pipeClient);
-            if (readerPipe.ReadLine() == "Start Connection") {
-                writerPipe.WriteLine(Convert.ToBase64String(Encoding.UTF8.GetBytes(dataSend)));
-                writerPipe.Flush();
-                pipeClient.WaitForPipeDrain();
-                readerPipe.ReadLine();
+            try {
+                if (readerPipe.ReadLine() == "Start Connection") {
+                    writerPipe.WriteLine(Convert.ToBase64String(Encoding.UTF8.GetBytes(dataSend)));
+                    writerPipe.Flush();
+                    pipeClient.WaitForPipeDrain();
+                    readerPipe.ReadLine();
+                }
+            } catch (IOException) {
             }
 
             //Close connection!

@@ -201,6 +201,8 @@ namespace Interface.View
 			conn = new Controller.Connections();
 			connList = new List<MenuItem>();
 			mnuConnections.Items.Clear();
+			// Cleared first: LoadConnections clicks the first profile, which asks about unsaved edits.
+			configChanged = false;
 			LoadConnections();
 			configChanged = false;
 		}
@@ -232,7 +234,6 @@ namespace Interface.View
 			// The port box is reset to 9803 for the next gateway typed. Stored gateways already
 			// carry their own "host:port".
 			txtPort.Text = "9803";
-			txtVpnPort.Text = conn.GetValue(name, "vpnssl_port");
 			
 			string auth = conn.GetValue(name, "auth");
 			if(auth == null || auth.Length < 1)
@@ -246,9 +247,11 @@ namespace Interface.View
 			else
 				cboVPN.SelectedValue = vpn;
 			
-			// This runs before the stored defaultgw is applied, because FieldsControl clears the
-			// check box and route controls. The stored value below then overrides that.
+			// This runs before the stored port and defaultgw are applied, because FieldsControl
+			// resets the port box, check box and route controls. The stored values below then
+			// override that.
 			FieldsControl();
+			txtVpnPort.Text = conn.GetValue(name, "vpnssl_port");
 			
 			if(conn.GetValue(name, "defaultgw") == "true")
 			{
@@ -690,8 +693,8 @@ namespace Interface.View
 					chkDefaultgw.IsEnabled = true;
 					chkDefaultgw.IsChecked = true;
 					txtVpnPort.IsEnabled = true;
-					// Choosing SSL fills in 9443 and checks the default gateway, replacing any
-					// port loaded for the profile.
+					// Choosing SSL fills in 9443 and checks the default gateway; MenuSelect then
+					// puts back the port and default gateway stored for the profile.
 					txtVpnPort.Text = "9443";
 					cboCACert.IsEnabled = true;
 
@@ -901,7 +904,7 @@ namespace Interface.View
 			}
 			catch
 			{
-				invalid.Add(lblCACert.Content.ToString());
+				invalid.Add(lblUserCert.Content.ToString());
 			}
 
 			try
