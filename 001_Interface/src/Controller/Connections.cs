@@ -618,10 +618,9 @@ namespace Interface.Controller
         {
             // Each child of the root is checked in document order, and all are appended to this.doc
             // once every one has passed; the first connection that fails returns its code at once
-            // and leaves this.doc as it was. Codes: 0 unparsable XML, -1
-            // format or value error, -2 name already present, -3 name missing, too long or rejected
-            // by the "name+space" check, -5 user certificate not installed, -6 CA certificate not
-            // installed.
+            // and leaves this.doc as it was. Codes: 0 unparsable XML, -1 format or value error, -2
+            // name already present, -3 name missing, too long or rejected by the "name+space"
+            // check, -5 user certificate not installed, -6 CA certificate not installed.
             XmlDocument xDoc = new XmlDocument();
             try
             {
