@@ -141,7 +141,7 @@ namespace Service
 
         internal bool ParseMessage()
         {
-            bool tempBool = false;
+            bool valid = false;
             string[] messageAr = Encoding.UTF8.GetString(System.Convert.FromBase64String(msg)).Split('?');
             if(messageAr.Length > 0)
             {
@@ -158,7 +158,7 @@ namespace Service
                     }
 
                     Validate val = new Validate();
-                    if(val.Check("connectionsURI", connFile))tempBool = true;
+                    if(val.Check("connectionsURI", connFile))valid = true;
                 }
                 else if (action == "disconnect")
                 {
@@ -166,10 +166,10 @@ namespace Service
                     connName =      Encoding.UTF8.GetString(System.Convert.FromBase64String(messageAr[2]));
 
                     Validate val = new Validate();
-                    if (val.Check("connectionsURI", connFile)) tempBool = true;
+                    if (val.Check("connectionsURI", connFile)) valid = true;
                 }
             }
-            return tempBool;
+            return valid;
         }
 
         internal bool ParseXmlFile()
@@ -281,9 +281,9 @@ namespace Service
                     {
                         if (mObj["Name"].Equals("TAP-Windows Adapter V9"))
                         {
-                            var disableResult = mObj.InvokeMethod("Disable", null);
+                            mObj.InvokeMethod("Disable", null);
                             System.Threading.Thread.Sleep(1000);
-                            var enableResult = mObj.InvokeMethod("Enable", null);
+                            mObj.InvokeMethod("Enable", null);
                         }
                     });
 
@@ -387,9 +387,9 @@ namespace Service
                 {
                     if (mObj["Name"].Equals("TAP-Windows Adapter V9"))
                     {
-                        var disableResult = mObj.InvokeMethod("Disable", null);
+                        mObj.InvokeMethod("Disable", null);
                         System.Threading.Thread.Sleep(1000);
-                        var enableResult = mObj.InvokeMethod("Enable", null);
+                        mObj.InvokeMethod("Enable", null);
                     }
                 });
 
@@ -493,18 +493,18 @@ namespace Service
             string status = "ERROR";
             for (int i = 10; i > 0; i--)
             {
-                var response = AnalysisLogFile(ref logfile);
-                if (response.ContainsKey("status") && response["status"] != "INDETERMINATE")
+                var analysis = AnalysisLogFile(ref logfile);
+                if (analysis.ContainsKey("status") && analysis["status"] != "INDETERMINATE")
                 {
-                    if (response["status"] == "ERROR")
+                    if (analysis["status"] == "ERROR")
                     {
                         break;
                     }
-                    if (response["status"] == "OK")
+                    if (analysis["status"] == "OK")
                     {
-                        status = response["status"];
-                        vpnServer = response["serverAuth"];
-                        virtualAdd = response["virtualAdd"];
+                        status = analysis["status"];
+                        vpnServer = analysis["serverAuth"];
+                        virtualAdd = analysis["virtualAdd"];
                         break;
                     }
                 }
@@ -708,23 +708,23 @@ namespace Service
                         var x509Certificate2 = enumerator.Current;
                         if (x509Certificate2.Subject == caCert)
                         {
-                            var certificadoCAstring = connFile.Replace("Connections.xml", Convert.ToBase64String(Encoding.UTF8.GetBytes(connName)) + Constants.extentionCA);
+                            var caFilePath = connFile.Replace("Connections.xml", Convert.ToBase64String(Encoding.UTF8.GetBytes(connName)) + Constants.extentionCA);
 
                             var header = "-----BEGIN CERTIFICATE-----\n";
                             var content = Convert.ToBase64String(x509Certificate2.Export(X509ContentType.Cert));
-                            var fotter = "\n-----END CERTIFICATE-----\n";
+                            var footer = "\n-----END CERTIFICATE-----\n";
 
-                            if (File.Exists(certificadoCAstring))
+                            if (File.Exists(caFilePath))
                             {
-                                File.Delete(certificadoCAstring);
+                                File.Delete(caFilePath);
                             }
-                            File.WriteAllText(certificadoCAstring, header+content+fotter);
-                            File.SetAttributes(certificadoCAstring, FileAttributes.Hidden);
-                            caFile = certificadoCAstring;
+                            File.WriteAllText(caFilePath, header+content+footer);
+                            File.SetAttributes(caFilePath, FileAttributes.Hidden);
+                            caFile = caFilePath;
 
                             store.Close();
 
-                            return certificadoCAstring;
+                            return caFilePath;
                         }
                     }
 
@@ -768,12 +768,12 @@ namespace Service
             {
                 FileStream fs = File.Open(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 byte[] b = new byte[4096];
-                UTF8Encoding temp = new UTF8Encoding(true);
+                UTF8Encoding utf8 = new UTF8Encoding(true);
 
                 int read;
                 while ((read = fs.Read(b, 0, b.Length)) > 0)
                 {
-                    allSsl += temp.GetString(b, 0, read);
+                    allSsl += utf8.GetString(b, 0, read);
                 }
                 fs.Close();
             }
