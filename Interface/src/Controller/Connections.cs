@@ -322,11 +322,11 @@ namespace Interface.Controller
                         continue;
                     }
 
-                    foreach (XmlNode gateway in splitNode.ChildNodes)
+                    foreach (XmlNode route in splitNode.ChildNodes)
                     {
-                        if (gateway.Name == "route")
+                        if (route.Name == "route")
                         {
-                            routes.Add(gateway.Attributes["value"]?.InnerText);
+                            routes.Add(route.Attributes["value"]?.InnerText);
                         }
                     }
                 }
@@ -362,14 +362,14 @@ namespace Interface.Controller
                         continue;
                     }
 
-                    foreach (XmlNode gateway in splitNode.ChildNodes)
+                    foreach (XmlNode route in splitNode.ChildNodes)
                     {
-                        if (gateway.Name != "route")
+                        if (route.Name != "route")
                         {
                             continue;
                         }
 
-                        routes += $"{gateway.Attributes["value"]?.InnerText},";
+                        routes += $"{route.Attributes["value"]?.InnerText},";
                     }
                 }
             }
@@ -515,10 +515,10 @@ namespace Interface.Controller
                 {
                     XmlElement routes = this.doc.CreateElement("routes");
                     string[] split = data["routes"].Split(',');
-                    foreach (string gw in split)
+                    foreach (string route in split)
                     {
                         XmlElement r = this.doc.CreateElement("route");
-                        r.SetAttribute("value", gw);
+                        r.SetAttribute("value", route);
                         routes.AppendChild(r);
                     }
 
@@ -766,7 +766,7 @@ namespace Interface.Controller
                 }
 
                 // Loop through gw and routes.
-                int gwcontinue = 0;
+                int valueError = 0;
                 // Entries without a value attribute are skipped silently. An entry failing
                 // "gateway+port" or "network" sets -1, but the loop still finishes before that
                 // code is returned.
@@ -787,7 +787,7 @@ namespace Interface.Controller
                             }
                             else
                             {
-                                gwcontinue = -1;
+                                valueError = -1;
                             }
                         }
                     }
@@ -806,15 +806,15 @@ namespace Interface.Controller
                             }
                             else
                             {
-                                gwcontinue = -1;
+                                valueError = -1;
                             }
                         }
                     }
                 }
 
-                if (gwcontinue < 0)
+                if (valueError < 0)
                 {
-                    return gwcontinue;
+                    return valueError;
                 }
 
                 // Trim to right format.
@@ -924,11 +924,11 @@ namespace Interface.Controller
                 {
                     XmlElement routeList = this.doc.CreateElement("routes");
                     string[] splitRoutes = routes.Split(',');
-                    foreach (string gw in splitRoutes)
+                    foreach (string network in splitRoutes)
                     {
-                        XmlElement gateway = this.doc.CreateElement("route");
-                        gateway.SetAttribute("value", gw);
-                        routeList.AppendChild(gateway);
+                        XmlElement route = this.doc.CreateElement("route");
+                        route.SetAttribute("value", network);
+                        routeList.AppendChild(route);
                     }
 
                     newNode.AppendChild(routeList);
@@ -1006,15 +1006,15 @@ namespace Interface.Controller
                     {
                         // Foreach route add it to export
                         XmlElement routes = this.doc.CreateElement("routes");
-                        foreach (XmlNode gateway in config.ChildNodes)
+                        foreach (XmlNode route in config.ChildNodes)
                         {
-                            if (gateway.Attributes["value"] == null)
+                            if (route.Attributes["value"] == null)
                             {
                                 continue;
                             }
 
                             XmlElement rou = this.doc.CreateElement("route");
-                            rou.SetAttribute("value", gateway.Attributes["value"]?.InnerText);
+                            rou.SetAttribute("value", route.Attributes["value"]?.InnerText);
                             routes.AppendChild(rou);
                         }
 
@@ -1095,18 +1095,18 @@ namespace Interface.Controller
             // the connection.
             this.DeleteList(node, key);
 
-            XmlElement gateways = this.doc.CreateElement(key);
+            XmlElement list = this.doc.CreateElement(key);
             // A value of "" still yields one entry with an empty value, because Split returns one
             // empty part.
             string[] split = value.Split(',');
-            foreach (string gw in split)
+            foreach (string part in split)
             {
-                XmlElement gate = this.doc.CreateElement(subkey);
-                gate.SetAttribute("value", gw);
-                gateways.AppendChild(gate);
+                XmlElement item = this.doc.CreateElement(subkey);
+                item.SetAttribute("value", part);
+                list.AppendChild(item);
             }
 
-            node.AppendChild(gateways);
+            node.AppendChild(list);
         }
 
         /// <summary>
