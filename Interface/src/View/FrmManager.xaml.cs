@@ -20,7 +20,7 @@ namespace Interface.View
 		/// <summary>
 		/// Connections object
 		/// </summary>
-		private Controller.Connections conn;
+		private Connections conn;
 
         /// <summary>
         /// Connection list
@@ -35,7 +35,7 @@ namespace Interface.View
 		/// <summary>
 		/// Menu connection selected name
 		/// </summary>
-		private string MenuSlectedName;
+		private string MenuSelectedName;
 
 		#region I18n
 		private string strWarning = "";
@@ -152,7 +152,7 @@ namespace Interface.View
 		/// <summary>
 		/// "&lt; &gt;" is the header of the unsaved placeholder profile. It is inserted at index 0
 		/// of both the menu and connList to keep the two in step. Delete, export and log export
-		/// compare MenuSlectedName with it to refuse acting on an unsaved profile.
+		/// compare MenuSelectedName with it to refuse acting on an unsaved profile.
 		/// </summary>
 		private void NewConnection()
 		{
@@ -198,7 +198,7 @@ namespace Interface.View
 		{
 			// A new Connections instance rereads the stored profiles, and the menu is rebuilt from
 			// scratch.
-			conn = new Controller.Connections();
+			conn = new Connections();
 			connList = new List<MenuItem>();
 			mnuConnections.Items.Clear();
 			// Cleared first: LoadConnections clicks the first profile, which asks about unsaved edits.
@@ -225,7 +225,7 @@ namespace Interface.View
             
 			// The menu header is the key used for every lookup in conn.
 			string name = (sender as MenuItem).Header.ToString();
-			MenuSlectedName = name;
+			MenuSelectedName = name;
 			
 			txtName.Text = conn.GetValue(name, "name");
 			listGateway.Items.Clear();
@@ -345,12 +345,12 @@ namespace Interface.View
 		/// </summary>
 		private void ActionDel(object sender, RoutedEventArgs e)
 		{
-			if(MenuSlectedName == "< >")
+			if(MenuSelectedName == "< >")
 				return;
 
 			if(MessageBox.Show(strAreYouSureDel, "Confirmation", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
 			{
-				conn.Delete(MenuSlectedName);
+				conn.Delete(MenuSelectedName);
 				ReloadConnections();
 			}
 		}
@@ -362,7 +362,7 @@ namespace Interface.View
 		{
 			// Only one placeholder at a time. While one exists it is always at index 0, whether or
 			// not it is selected.
-			if(MenuSlectedName == "< >" || connList[0].Header.ToString() == "< >")
+			if(MenuSelectedName == "< >" || connList[0].Header.ToString() == "< >")
 				return;
 
 			// A count above 29 is rejected, so New is refused once 30 entries (the placeholder
@@ -388,7 +388,7 @@ namespace Interface.View
 			txtVpnPort.Text = txtVpnPort.Text.Trim(' ');
 
 			List<string> invalid = FormValidate();
-			if(FormValidate().Count > 0)
+			if(invalid.Count > 0)
 			{
 				MessageBox.Show(strInvalidFields + " (" + string.Join(",", invalid.ToArray()) + ")", strWarning);
 				return;
@@ -427,10 +427,10 @@ namespace Interface.View
 			int ret;
 			// The third argument is true only when the name is unchanged. A new name, or the
 			// placeholder, goes through the plain call.
-			if(MenuSlectedName == txtName.Text)
-				ret = conn.Save(MenuSlectedName, dicValues, true);
+			if(MenuSelectedName == txtName.Text)
+				ret = conn.Save(MenuSelectedName, dicValues, true);
 			else
-				ret = conn.Save(MenuSlectedName, dicValues);
+				ret = conn.Save(MenuSelectedName, dicValues);
 			
 			// -2 is shown as "already exists" and -1 as an unknown error. Any other value counts
 			// as saved.
@@ -467,10 +467,9 @@ namespace Interface.View
 			OpenFileDialog dlg = new OpenFileDialog { Filter = "XML|*.xml" };
 			if (dlg.ShowDialog() == true)
 			{
-				string filename = dlg.FileName;
 				// -2, -5, -6 and -1 each map to their own message. 0 means nothing imported, and
 				// any other value is shown as the count of imported profiles.
-				int ret = conn.Import(File.ReadAllText(filename));
+				int ret = conn.Import(File.ReadAllText(dlg.FileName));
 				if(ret == -2)
 				{
 					MessageBox.Show(strOneOrMore, strWarning);
@@ -507,12 +506,12 @@ namespace Interface.View
 		private void ActionExport(object sender, RoutedEventArgs e)
 		{
 			// Nothing to export for the unsaved placeholder.
-			if(MenuSlectedName == "< >")
+			if(MenuSelectedName == "< >")
 				return;
 
-			SaveFileDialog dlg = new SaveFileDialog { FileName = MenuSlectedName + ".xml", Filter = "Xml|*.xml" };
+			SaveFileDialog dlg = new SaveFileDialog { FileName = MenuSelectedName + ".xml", Filter = "Xml|*.xml" };
 			if (dlg.ShowDialog() == true)
-				File.WriteAllText(dlg.FileName, conn.Export(MenuSlectedName));
+				File.WriteAllText(dlg.FileName, conn.Export(MenuSelectedName));
 		}
 
 		/// <summary>
@@ -520,17 +519,17 @@ namespace Interface.View
 		/// </summary>
 		private void ActionExportLog(object sender, RoutedEventArgs e)
 		{
-			if(MenuSlectedName == "< >")
+			if(MenuSelectedName == "< >")
 				return;
 
-			SaveFileDialog dlg = new SaveFileDialog { FileName = MenuSlectedName + ".log", Filter = "Log|*.log" };
+			SaveFileDialog dlg = new SaveFileDialog { FileName = MenuSelectedName + ".log", Filter = "Log|*.log" };
 			if (dlg.ShowDialog() == true)
 			{
                 // A profile with no log file still produces an empty export file.
-                if(!File.Exists(Constants.userDir + MenuSlectedName + ".log"))
+                if(!File.Exists(Constants.userDir + MenuSelectedName + ".log"))
                    File.WriteAllText(dlg.FileName, "");
 				else
-				   File.WriteAllText(dlg.FileName, File.ReadAllText(Constants.userDir + MenuSlectedName + ".log"));
+				   File.WriteAllText(dlg.FileName, File.ReadAllText(Constants.userDir + MenuSelectedName + ".log"));
 			}
 		}
 
@@ -646,7 +645,6 @@ namespace Interface.View
 			listRoute.IsEnabled = false;
 			btnAddRNetwork.IsEnabled = false;
 			btnDelRNetwork.IsEnabled = false;
-			chkDefaultgw.IsEnabled = false;
 			
 			// Both "win" and "win_cert" match here. Only win_cert keeps the user certificate
 			// choice.
