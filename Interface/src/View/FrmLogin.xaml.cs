@@ -234,11 +234,11 @@ namespace Interface {
                 txtPassword.IsEnabled = false;
 
                 WindowsIdentity windowsIdentity = WindowsIdentity.GetCurrent();
-                string[] login = windowsIdentity.Name.ToString().Split('\\');
+                string[] login = windowsIdentity.Name.Split('\\');
                 if (login.Length > 1)
                     txtLogin.Text = login[1];
                 else
-                    txtLogin.Text = windowsIdentity.Name.ToString();
+                    txtLogin.Text = windowsIdentity.Name;
 
                 txtPassword.Password = "";
 
@@ -250,7 +250,7 @@ namespace Interface {
 
         private void ClickMenuItem(object sender, RoutedEventArgs e) {
             MenuItem clicked = sender as MenuItem;
-            if ((sender as MenuItem).Name == "mnuConnections" && formManager.Visibility != Visibility.Visible) {
+            if (clicked.Name == "mnuConnections" && formManager.Visibility != Visibility.Visible) {
                 conn.Load();
                 formManager.ReloadConnections();
                 formManager.Show();
@@ -528,23 +528,23 @@ namespace Interface {
 
             foreach (string gateway in lstGateways.ToArray()) {
                 string url = "https://" + gateway + "/authd.fcgi";
-                string file0 = Constants.userDir + xmlValues["name"] + ".ticket";
-                if (File.Exists(file0))     //NOT REMOVES CREDENTIAL FILE
-                    File.Delete(file0);
+                string ticketFile = Constants.userDir + xmlValues["name"] + ".ticket";
+                if (File.Exists(ticketFile))     //NOT REMOVES CREDENTIAL FILE
+                    File.Delete(ticketFile);
 
                 try {
-                    var respLogin = new Dictionary<string, string> {
+                    var request = new Dictionary<string, string> {
                         { "url",        url                                                                          },
                         { "certDN",     (xmlValues["auth"].Contains("cert")) ? xmlValues["ucert"] : ""           },
                         { "connName",   connName                                                                     }
                     };
 
-                    Task<String> auth0 = Task.Run<String>(() => Interface.Controller.PostData.Execute(respLogin, postDataLogin, httpTimeout));
-                    if (auth0 == null || auth0.Result == null)
+                    Task<String> login = Task.Run<String>(() => PostData.Execute(request, postDataLogin, httpTimeout));
+                    if (login == null || login.Result == null)
                         continue;
 
-                    xEstado = auth0.Result.Trim();
-                    if (auth0.Result.Contains("110 AUTH_LOGIN_OK") || auth0.Result.Contains("510 AUTH_SSO_WIN_OK")) {   //ticket
+                    xEstado = login.Result.Trim();
+                    if (login.Result.Contains("110 AUTH_LOGIN_OK") || login.Result.Contains("510 AUTH_SSO_WIN_OK")) {   //ticket
 
                         authServerPort = gateway;
                         xEstado += " " + gateway.Split(':')[0];
@@ -564,8 +564,6 @@ namespace Interface {
 
                 if (keepTimer != null)
                     keepTimer.Stop();
-
-                keepTimer = null;
 
                 keepTimer = new System.Timers.Timer {
                     Interval = _interval,
@@ -672,14 +670,14 @@ namespace Interface {
             if (xmlValues != null) {
                 string sUrl = "https://" + authServerPort + "/authd.fcgi";
 
-                var respLogin = new Dictionary<string, string> {
+                var request = new Dictionary<string, string> {
                     { "url",        sUrl                                                                         },
                     { "certDN",     (xmlValues["auth"].Contains("cert")) ? xmlValues["ucert"] : ""          },
                     { "connName",   connName                                                                    }
                 };
 
                 Task<String> logoff = Task.Run<String>(() =>
-                    Interface.Controller.PostData.Execute(respLogin, postDataLogout, 30)
+                    PostData.Execute(request, postDataLogout, 30)
                 );
 
                 logoff.Wait();
@@ -727,14 +725,14 @@ namespace Interface {
 
             Task<String> keep = null;
             try {
-                var respLogin = new Dictionary<string, string> {
+                var request = new Dictionary<string, string> {
                             { "url",        sUrl                                                                     },
                             { "certDN",     (xmlValues["auth"].Contains("cert")) ? xmlValues["ucert"] : ""          },
                             { "connName",   connName                                                                }
                 };
 
                 keep = Task.Run<String>(() =>
-                    Interface.Controller.PostData.Execute(respLogin, postDataKeep, httpTimeout)
+                    PostData.Execute(request, postDataKeep, httpTimeout)
                 );
                 keep.Wait();
             } catch { keep = null; };
