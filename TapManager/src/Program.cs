@@ -64,15 +64,15 @@ namespace TapManager
                     if (OSPlatform.Contains("64")) OSPlatform = "amd64";
                     else OSPlatform = "i386";
 
-                    String[] tmp = OSVersion.Split('.');
+                    String[] versionParts = OSVersion.Split('.');
 
-                    if (tmp[0] == "10")
+                    if (versionParts[0] == "10")
                         OSVersion = "10";
-                    else if (tmp[0] == "6" && tmp[1] == "3")
+                    else if (versionParts[0] == "6" && versionParts[1] == "3")
                         OSVersion = "8.1";
-                    else if (tmp[0] == "6" && tmp[1] == "2")
+                    else if (versionParts[0] == "6" && versionParts[1] == "2")
                         OSVersion = "8";
-                    else if (tmp[0] == "6" && tmp[1] == "1")
+                    else if (versionParts[0] == "6" && versionParts[1] == "1")
                         OSVersion = "7";
                     else
                     {
@@ -147,7 +147,7 @@ namespace TapManager
         private static void PnpExec()
         {
 
-            Process pRemove = new Process()
+            Process pListDrivers = new Process()
             {
                 StartInfo =
                 {
@@ -157,14 +157,14 @@ namespace TapManager
                     RedirectStandardError   = true,
                     WindowStyle            = ProcessWindowStyle.Minimized,
                     FileName                = "C:\\Windows\\System32\\cmd.exe",
-                    Arguments               = @"/c C:\Windows\Sysnative\PnPutil.exe -e > c:\driversout.txt"
+                    Arguments               = @"/c C:\Windows\Sysnative\PnPutil.exe -e > " + DRIVER_OUT
                 }
             };
 
 
-            pRemove.Start();
-            pRemove.WaitForExit();
-            pRemove.Dispose();
+            pListDrivers.Start();
+            pListDrivers.WaitForExit();
+            pListDrivers.Dispose();
 
             String line;
             String driver = "";
