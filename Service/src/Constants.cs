@@ -35,13 +35,13 @@ namespace Service
 
         public static string rasphonepbk = Constants.userDir + "rasphone.pbk";
 
-        public static string extentionCA = ".ca";
+        public static string extensionCA = ".ca";
 
-        public static string extentionPem = ".pem";
+        public static string extensionPem = ".pem";
 
-        public static string extentionPass = ".pass";
+        public static string extensionPass = ".pass";
 
-        public static string extentionSslLog = ".slog";
+        public static string extensionSslLog = ".slog";
 
     }
 }

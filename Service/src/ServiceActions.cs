@@ -414,7 +414,7 @@ namespace Service
             }
 
             // Define user certificate file
-            ucertFile = connFile.Replace("Connections.xml", Convert.ToBase64String(Encoding.UTF8.GetBytes(connName)) + Constants.extentionPem);
+            ucertFile = connFile.Replace("Connections.xml", Convert.ToBase64String(Encoding.UTF8.GetBytes(connName)) + Constants.extensionPem);
             try
             {
                 File.Delete(ucertFile);
@@ -422,7 +422,7 @@ namespace Service
             catch { }
 
             // write user/pass file
-            credentialfile = connFile.Replace("Connections.xml", Convert.ToBase64String(Encoding.UTF8.GetBytes(connName)) + Constants.extentionPass);
+            credentialfile = connFile.Replace("Connections.xml", Convert.ToBase64String(Encoding.UTF8.GetBytes(connName)) + Constants.extensionPass);
             try
             {
                 File.Delete(credentialfile);
@@ -431,7 +431,7 @@ namespace Service
 
 
             // define log file
-            logfile = connFile.Replace("Connections.xml", Convert.ToBase64String(Encoding.UTF8.GetBytes(connName)) + Constants.extentionSslLog);
+            logfile = connFile.Replace("Connections.xml", Convert.ToBase64String(Encoding.UTF8.GetBytes(connName)) + Constants.extensionSslLog);
             try
             {
                 File.Delete(logfile);
@@ -708,7 +708,7 @@ namespace Service
                         var x509Certificate2 = enumerator.Current;
                         if (x509Certificate2.Subject == caCert)
                         {
-                            var caFilePath = connFile.Replace("Connections.xml", Convert.ToBase64String(Encoding.UTF8.GetBytes(connName)) + Constants.extentionCA);
+                            var caFilePath = connFile.Replace("Connections.xml", Convert.ToBase64String(Encoding.UTF8.GetBytes(connName)) + Constants.extensionCA);
 
                             var header = "-----BEGIN CERTIFICATE-----\n";
                             var content = Convert.ToBase64String(x509Certificate2.Export(X509ContentType.Cert));
